@@ -489,11 +489,11 @@ namespace DalleFen
     {
       _dispatcher.Invoke(() =>
       {
-        FriendActionMessage = ok ? "Заявка отправлена" : error ?? "Ошибка отправки";
         if (ok)
         {
           FriendNameInput = string.Empty;
         }
+        FriendActionMessage = ok ? "Заявка отправлена" : error ?? "Ошибка отправки";
       });
     }
 
@@ -518,10 +518,7 @@ namespace DalleFen
       {
         Chats.Add(friend.Name);
       }
-      if (!Chats.Contains(current))
-      {
-        SelectedChat = GlobalChatName;
-      }
+      SelectedChat = Chats.Contains(current) ? current : GlobalChatName;
     }
 
     private bool IsMine(ChatMessage message)
