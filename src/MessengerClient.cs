@@ -92,18 +92,15 @@ namespace DalleFen
             Receive(JsonNode.Parse(line)!);
           }
         }
-        catch (Exception ex) when (!token.IsCancellationRequested)
+        catch (Exception ex)
         {
+          if (token.IsCancellationRequested)
+          {
+            return;
+          }
           Console.WriteLine($"Нет связи с сервером {_host}:{_port}: {ex.Message}");
         }
-        catch (OperationCanceledException)
-        {
-        }
         _writer = null;
-        if (token.IsCancellationRequested)
-        {
-          return;
-        }
         StatusChanged?.Invoke("Отключено");
         token.WaitHandle.WaitOne(RetryDelay);
       }
