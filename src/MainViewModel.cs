@@ -376,12 +376,11 @@ namespace DalleFen
       var chatName = NormalizeChat(message.Chat);
       _dispatcher.Invoke(() =>
       {
-        if (!_messagesByChat.TryGetValue(chatName, out var list))
+        // A chat whose history isn't loaded yet gets the message with its history, when it is opened.
+        if (_messagesByChat.TryGetValue(chatName, out var list))
         {
-          list = new List<ChatMessage>();
-          _messagesByChat[chatName] = list;
+          list.Add(message);
         }
-        list.Add(message);
 
         if (NormalizeChat(SelectedChat) == chatName)
         {

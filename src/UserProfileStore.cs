@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 
 namespace DalleFen
@@ -11,11 +13,24 @@ namespace DalleFen
 
     public string LoadName() => Load().GetValueOrDefault("name") ?? string.Empty;
 
-    public string? LoadPassword() => Load().GetValueOrDefault("password");
+    public string? LoadPassword()
+    {
+      var saved = Load().GetValueOrDefault("password");
+      try
+      {
+        return saved == null ? null : Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(saved), null, DataProtectionScope.CurrentUser));
+      }
+      catch (Exception e) when (e is FormatException or CryptographicException)
+      {
+        // Saved before it was encrypted: the next sign-in with "remember me" saves it encrypted.
+        return saved;
+      }
+    }
 
     public void SaveName(string name) => Save("name", name);
 
-    public void SavePassword(string? password) => Save("password", password);
+    // The password is encrypted for the current Windows user (DPAPI), never written in plain text.
+    public void SavePassword(string? password) => Save("password", password == null ? null : Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(password), null, DataProtectionScope.CurrentUser)));
 
     private Dictionary<string, string?> Load()
     {

@@ -94,6 +94,8 @@ namespace DalleFen.Tests
         Submit(first, "anna", "secret");
         await WaitFor(() => first.IsAuthenticated);
       }
+      var profile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DalleFen", "profile.json");
+      Assert.DoesNotContain("secret", File.ReadAllText(profile));
 
       using var second = await Connect();
       Assert.Equal("anna", second.AuthUserName);
@@ -196,10 +198,14 @@ namespace DalleFen.Tests
       using var borisAgain = await Connect();
       Submit(borisAgain, "boris", "secret");
       await WaitFor(() => borisAgain.Friends.Count == 1);
+      // A message into a chat not yet opened; the global one after it shows it has arrived.
+      Send(anna, "и ещё", chat: "boris");
+      Send(anna, "снова всем", chat: GlobalChat);
+      await WaitFor(() => borisAgain.Messages.Count == 2);
       Ui(() => borisAgain.OpenFriendProfileCommand.Execute(borisAgain.Friends[0]));
       Ui(() => borisAgain.OpenChatWithFriendCommand.Execute(null));
       Assert.Equal("anna", borisAgain.CurrentChatTitle);
-      await WaitFor(() => borisAgain.Messages.Count == 1 && borisAgain.Messages[0].Text == "только тебе");
+      await WaitFor(() => borisAgain.Messages.Count == 2 && borisAgain.Messages[0].Text == "только тебе");
     }
 
     [Fact]
