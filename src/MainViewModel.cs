@@ -395,7 +395,7 @@ namespace DalleFen
       {
         if (!ok)
         {
-          AuthStatusMessage = string.IsNullOrWhiteSpace(error) ? "Ошибка авторизации" : error ?? "Ошибка авторизации";
+          AuthStatusMessage = string.IsNullOrWhiteSpace(error) ? "Ошибка авторизации" : error;
           return;
         }
 
