@@ -315,8 +315,7 @@ namespace DalleFen
 
     private void LoadProfile()
     {
-      var savedName = _profileStore.LoadName();
-      AuthUserName = savedName;
+      AuthUserName = _profileStore.LoadName();
       _suppressRememberSave = true;
       var savedPassword = _profileStore.LoadPassword();
       if (!string.IsNullOrWhiteSpace(savedPassword))
